@@ -73,7 +73,8 @@ namespace MonoMod.RuntimeDetour
                 passThrough = null;
                 return true;
             }
-            __result = Call(__originalMethod, chains[__originalMethod], chains[__originalMethod].Count, __instance, __args);
+            var chain = chains[__originalMethod];
+            __result = Call(__originalMethod, chain, chain.Count, __instance, __args);
             return false;
         }
 

@@ -61,8 +61,8 @@ public class JobTests
                 "ear_L_001", "earfluff_1_L", "ear_R_001", "earfluff_1_R", "FaceFeeler_L", "FaceFeeler_R",
                 "upper_arm.l", "thigh.l", "Tail_1", "TailMesh", "IKLegTarget.l" },
             Game.Bones(model).Select(bone => bone.name));
-        Assert.Same(Game.Bones(model)[0], ((SkinnedMeshRenderer)model.GetComponentsInChildren<Renderer>(true)[0]).bones[0]);
-        Assert.Equal(Game.Bones(model), ((SkinnedMeshRenderer)model.GetComponentsInChildren<Renderer>(true)[4]).bones);
+        Assert.All(model.GetComponentsInChildren<Renderer>(true).Take(5).OfType<SkinnedMeshRenderer>(),
+            renderer => Assert.Equal(Game.Bones(model), renderer.bones));
         Assert.Equal(7, Game.DynamicBones(model).Length);
         var tail = Game.DynamicBones(model).Single(dynamicBone => dynamicBone.name == "Tail_1");
         Assert.Same(tail.transform, tail.m_Root);
