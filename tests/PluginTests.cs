@@ -83,6 +83,10 @@ public class JobTests
         var original = Game.Bones(model);
         Game.Lucia.Apply(model);
         var tail = Game.DynamicBones(model).Single(dynamicBone => dynamicBone.name == "Tail_1");
+        // a second model, such as a display model, wears the skin at the same time and is the last one skinned
+        var other = Game.NewModel();
+        Game.Lucia.Apply(other);
+        var otherBones = Game.Bones(other);
 
         Game.Default.Apply(model);
 
@@ -90,6 +94,10 @@ public class JobTests
         Assert.Empty(Game.DynamicBones(model));
         Assert.False(tail);
         Assert.False(tail.gameObject);
+        Assert.Equal(otherBones, Game.Bones(other));
+        Assert.Equal(7, Game.DynamicBones(other).Length);
+        Game.Lucia.Apply(model);
+        Assert.Equal(7, Game.DynamicBones(model).Length);
     }
 }
 

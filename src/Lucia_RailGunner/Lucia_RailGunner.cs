@@ -48,7 +48,7 @@ namespace Lucia_RailGunner
                 {
                     if (modifications != null)
                     {
-                        ClearSkinModifications(LastModelObject, modifications);
+                        ClearSkinModifications(modelObject, modifications);
                     }
                     return;
                 }
@@ -102,7 +102,7 @@ namespace Lucia_RailGunner
             foreach (var toApply in ModificationList)
             {
                 if (toApply.parentSkinToken == skindef.nameToken)
-                    ApplyModification(modelObject, characterModel, toApply, modifications);
+                    ApplyModification(modelObject, characterModel, toApply.Copy(), modifications);
             }
         }
 
@@ -304,6 +304,8 @@ namespace Lucia_RailGunner
             // mostly because otherwise the other colliders would be effected which would mess it up
             public DynamicBone inst_dynamicBone;
             public List<DynamicBoneCollider> inst_DB_colliders = new List<DynamicBoneCollider>();
+            // each model gets its own copy, so that the fields above hold that model's instances and bones
+            public Modification Copy() => (Modification)MemberwiseClone();
         }
 
         class AppliedModifications
