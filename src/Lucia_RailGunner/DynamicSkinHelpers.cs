@@ -15,7 +15,7 @@ namespace DynamicSkinBuilder
         }
 
         // the index just past parent and every descendant of it that bones holds, where new bones under parent follow its own
-        public static int FindBoneIndex2(Transform parent, List<Transform> bones)
+        public static int FindBoneIndex(Transform parent, List<Transform> bones)
         {
             return bones.FindLastIndex(bone => bone.IsChildOf(parent)) + 1;
         }

@@ -123,7 +123,7 @@ namespace Lucia_RailGunner
                 SkinnedMeshRenderer[] renderers = DynamicSkinHelpers.GetBaseSkinRenderers(modelObject);
                 List<Transform> baseModelBones = renderers[0].bones.ToList();
                 // new_model does not need to be a game object since only its hierarchy is interesting, so we can use the transform everywhere
-                int boneIndex = DynamicSkinHelpers.FindBoneIndex2(newmodel_parent, baseModelBones);
+                int boneIndex = DynamicSkinHelpers.FindBoneIndex(newmodel_parent, baseModelBones);
                 Transform[] newBones =
                 DynamicSkinHelpers.BoneArrayBuilder(modification.instance.transform);
                 baseModelBones.InsertRange(boneIndex, newBones);
