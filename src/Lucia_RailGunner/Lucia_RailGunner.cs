@@ -389,14 +389,14 @@ namespace Lucia_RailGunner
                     Vector3 Center,
                     DynamicBoneCollider.Bound bound,
                     float radius,
-                    float heaight)
+                    float height)
             { 
                 m_parent_name = parent_name;
                 m_Direction = direction;
                 m_Center = Center;
                 m_Bound = bound;
                 m_Radius = radius;
-                m_Height = heaight;
+                m_Height = height;
             }
             public string m_parent_name;
             public DynamicBoneCollider.Direction m_Direction;
