@@ -759,13 +759,13 @@ namespace Lucia_RailGunner
         }
         private static void BodyCatalogInit()
         {
-            var x = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
-            HookEndpointManager.Add(x, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            var awakeMethod = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
+            HookEndpointManager.Add(awakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
 
             AddRailgunnerBodyLucia_raingunnerSkin();
 
-            HookEndpointManager.Remove(x, (Action<Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Remove(awakeMethod, (Action<Action<SkinDef>, SkinDef>)Nothing);
         }
         private static void RailgunnerBodyLucia_raingunnerSkinAdded(SkinDef skinDef, GameObject bodyPrefab)
         {
