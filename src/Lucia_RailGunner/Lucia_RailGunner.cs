@@ -108,8 +108,7 @@ namespace Lucia_RailGunner
 
         private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
         {
-            // we can always assume these since this is checked before
-            string BodyName = modification.bodyname;
+            // we can always assume this since it is checked before
             string ParentName = modification.parentname;
 
             Transform newmodel_parent = modelObject.transform.FindChildInTree(ParentName);
