@@ -32,7 +32,6 @@ namespace Lucia_RailGunner
         public static Dictionary<string, SkinDef> SkinDefs = new Dictionary<string, SkinDef>();
         private static List<Modification> ModificationList = new List<Modification>();
         private static Dictionary<GameObject, AppliedModifications> ModifiedObjects = new Dictionary<GameObject, AppliedModifications>();
-        private static GameObject LastModelObject;
         private static void SkinDefApply(Action<SkinDef, GameObject> orig, SkinDef self, GameObject modelObject)
         {
             //its stupid that Rex can affect lily, so GameObject needs to be more ensured
@@ -97,7 +96,6 @@ namespace Lucia_RailGunner
         private static void ApplySkinModifications(SkinDef skindef, GameObject modelObject, AppliedModifications modifications)
         {
             var characterModel = modelObject.GetComponent<CharacterModel>();
-            LastModelObject = modelObject;
             
             foreach (var toApply in ModificationList)
             {
